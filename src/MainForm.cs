@@ -440,22 +440,19 @@ class MainForm : Form {
             };
             note = "Красная кнопка на F22 работает штатно: короткое нажатие гасит экран, долгое — системное меню выключения.";
         }
-        using (Font bold = Theme.Mono(11, FontStyle.Bold)) {
-            using (Font head = Theme.Mono(11, FontStyle.Bold)) {
-                using (Font body = Theme.Mono(9.5f)) {
-                    using (Font small = Theme.Mono(9)) {
-                        for (int i = 0; i < steps.Length; i++) {
-                            Add((i + 1).ToString("00") + "   ", bold, Theme.Acid, 0);
-                            Add(steps[i][0] + "\n", head, Theme.Text, 0);
-                            Add(steps[i][1] + "\n\n", body, Theme.Muted, P(44));
-                        }
-                        Add("▸ ", bold, Theme.Amber, 0);
-                        Add(note + "\n\n", small, Theme.Amber, 0);
-                        Add("Не получается? Журнал установки сохраняется в %TEMP%\\QinLauncherSetup\\setup.log — пришлите его в поддержку.", small, Theme.Dim, 0);
-                    }
-                }
-            }
+        // RichTextBox keeps the fonts it is given and measures with them later: they are not disposed.
+        Font bold = Theme.Mono(11, FontStyle.Bold);
+        Font head = Theme.Mono(11, FontStyle.Bold);
+        Font body = Theme.Mono(9.5f);
+        Font small = Theme.Mono(9);
+        for (int i = 0; i < steps.Length; i++) {
+            Add((i + 1).ToString("00") + "   ", bold, Theme.Acid, 0);
+            Add(steps[i][0] + "\n", head, Theme.Text, 0);
+            Add(steps[i][1] + "\n\n", body, Theme.Muted, P(44));
         }
+        Add("▸ ", bold, Theme.Amber, 0);
+        Add(note + "\n\n", small, Theme.Amber, 0);
+        Add("Не получается? Журнал установки сохраняется в %TEMP%\\QinLauncherSetup\\setup.log — пришлите его в поддержку.", small, Theme.Dim, 0);
         guide.SelectionStart = 0;
         guide.ScrollToCaret();
         guide.ResumeLayout();

@@ -312,8 +312,11 @@ class Thumb : Control
         SCROLLINFO i = new SCROLLINFO();
         i.cbSize = Marshal.SizeOf(typeof(SCROLLINFO));
         i.fMask = 0x17;
-        // When the scroll info cannot be read, len becomes 1, which hides the thumb.
-        if (!GetScrollInfo(c.Handle, 1, ref i)) { len = 1f; Invalidate(); return; }
+        // When the scroll info cannot be read (or user32 is not there, as under Mono), len becomes 1,
+        // which hides the thumb.
+        bool read;
+        try { read = GetScrollInfo(c.Handle, 1, ref i); } catch (Exception) { read = false; }
+        if (!read) { len = 1f; Invalidate(); return; }
         float range = i.nMax - i.nMin + 1;
         // With nMin 0, nMax 99, nPage 25 and nPos 50: range is 100, len 0.25 and top 0.5.
         len = (i.nPage <= 0 || range <= 0) ? 1f : Math.Min(1f, (float)i.nPage / range);
