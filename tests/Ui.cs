@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,6 +35,15 @@ static class Ui
         }
     }
 
+    // Waits for the closing line of a job (✓ or ✕ in the status) and returns it.
+    public static string Finish(MainForm f)
+    {
+        Label status = Get<Label>(f, "status");
+        Until(() => status.Text.StartsWith("✓") || status.Text.StartsWith("✕"), 120);
+        Until(() => !Get<bool>(f, "busy"), 10);
+        return status.Text;
+    }
+
     public static T Get<T>(object o, string field)
     {
         return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -43,5 +53,29 @@ static class Ui
     {
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
         Pump(50);
+    }
+}
+
+// The stand-in phone of stubs/adb: phone.txt beside the adb.exe that Setup extracts.
+static class Phone
+{
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "QinLauncherSetup");
+
+    public static void Connect(params string[] keys)
+    {
+        Directory.CreateDirectory(Dir);
+        foreach (string n in new[] { "phone.txt", "history.txt", "setup.log" }) File.Delete(Path.Combine(Dir, n));
+        File.WriteAllLines(Path.Combine(Dir, "phone.txt"), keys);
+    }
+
+    public static string State() { return File.ReadAllText(Path.Combine(Dir, "phone.txt")); }
+
+    public static string[] Log() { return File.ReadAllLines(Path.Combine(Dir, "setup.log")); }
+
+    // What the person does on the phone itself, through the stand-in's own command line.
+    public static void Adb(string args)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Dir, "adb.exe"), args) { UseShellExecute = false };
+        using (Process p = Process.Start(psi)) p.WaitForExit();
     }
 }
