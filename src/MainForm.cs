@@ -27,7 +27,7 @@ class MainForm : Form {
     const string DemoPkg = "com.kirpich.launcher.demo";
     const string FullPkg = "com.kirpich.launcher";
     const string Admin = "com.kirpich.launcher.core.AdminReceiver";
-    const string Api = "https://setup-server.example/license-api/";
+    static readonly string Api = Environment.GetEnvironmentVariable("SETUP_API") ?? "https://setup-server.example/license-api/";
 
     Adb adb;
     readonly float s;                // коэффициент по DPI
@@ -705,7 +705,7 @@ class MainForm : Form {
 
         string zip = Path.Combine(Path.GetTempPath(), "QinLauncherSetup", "Kirpich-Setup-" + device.ToUpper() + ".zip");
         Directory.CreateDirectory(Path.GetDirectoryName(zip));
-        HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://setup-server.example/license-api/setup");
+        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Api + "setup");
         req.Method = "POST";
         req.ContentType = "application/json";
         req.UserAgent = "QinLauncherSetup/1.0";

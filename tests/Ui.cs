@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -10,6 +12,19 @@ using System.Windows.Forms;
 // Opens MainForm as Program does (new MainForm(args), shown) and pumps its messages on the test's thread.
 static class Ui
 {
+    // MainForm reads SETUP_API once: every test that opens a window comes here first.
+    public static readonly int ApiPort = FreePort();
+
+    static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Environment.SetEnvironmentVariable("SETUP_API", "http://127.0.0.1:" + port + "/license-api/");
+        return port;
+    }
+
     public static MainForm Open(params string[] args)
     {
         MainForm f = new MainForm(args);
@@ -52,6 +67,12 @@ static class Ui
     public static void Click(Control c)
     {
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+        Pump(50);
+    }
+
+    public static void Key(Control c, Keys k)
+    {
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(k) });
         Pump(50);
     }
 }
