@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -17,6 +18,30 @@ public class PhoneTests
             Assert.Contains("owner=" + Demo + "/com.kirpich.launcher.core.AdminReceiver", phone);
             Assert.Contains("role.android.app.role.HOME=" + Demo, phone);
             Assert.Contains("Готово!", Phone.Log().Last());
+        }
+    }
+
+    [Fact]
+    public void UnauthorizedPhoneIsWaitedForUntilAllowed()
+    {
+        Phone.Connect("state=unauthorized", "sdk=33");
+        using (MainForm f = Ui.Open("--auto-demo"))
+        {
+            Ui.Until(() => Ui.Get<System.Windows.Forms.TextBox>(f, "log").Text.Contains("«Разрешить отладку по USB?»"), 30);
+            File.WriteAllText(Path.Combine(Phone.Dir, "phone.txt"), "state=device\nsdk=33\n");
+            Assert.StartsWith("✓  Готово! Демо установлено.", Ui.Finish(f));
+        }
+    }
+
+    [Fact]
+    public void NewerVersionOnThePhoneIsNotDowngraded()
+    {
+        Phone.Connect("state=device", "sdk=33", "pkg." + Demo + "=40");
+        using (MainForm f = Ui.Open("--auto-demo"))
+        {
+            Assert.Contains("На телефоне уже стоит более новая версия", Ui.Finish(f));
+            Assert.Contains("pkg." + Demo + "=40", Phone.State());
+            Assert.DoesNotContain("owner=", Phone.State());
         }
     }
 
@@ -58,7 +83,7 @@ public class PhoneTests
     }
 
     [Fact]
-    public void OwnerButtonRefusesWithAccountsOrWithoutLauncher()
+    public void OwnerButtonRefusesWithAccountsAnotherOwnerOrNoLauncher()
     {
         Phone.Connect("state=device", "sdk=33", "accounts=2", "pkg." + Demo + "=37");
         using (MainForm f = Ui.Open("--auto-owner"))
@@ -66,6 +91,9 @@ public class PhoneTests
             Assert.Contains("права владельца — нет: на телефоне есть аккаунты", Ui.Finish(f));
             Assert.DoesNotContain("owner=", Phone.State());
         }
+        Phone.Connect("state=device", "sdk=33", "pkg." + Demo + "=37", "owner=org.example.mdm/.Admin");
+        using (MainForm f = Ui.Open("--auto-owner"))
+            Assert.Contains("уже есть другое управляющее приложение", Ui.Finish(f));
         Phone.Connect("state=device", "sdk=33");
         using (MainForm f = Ui.Open("--auto-owner"))
             Assert.Contains("Лаунчер ещё не установлен", Ui.Finish(f));

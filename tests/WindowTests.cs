@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -73,6 +74,19 @@ public class WindowTests
             Assert.False(Ui.Get<Tile>(f, "tF25").Selected);
             Assert.True(Ui.Get<Tile>(f, "tFull").Selected);
             Assert.False(Ui.Get<Tile>(f, "tDemo").Selected);
+        }
+    }
+
+    [Fact]
+    public void ShotSavesTheWindowAndCloses()
+    {
+        string png = Path.Combine(Path.GetTempPath(), "setup-shot-test.png");
+        File.Delete(png);
+        using (MainForm f = Ui.Open("--shot", png))
+        {
+            Ui.Until(() => f.IsDisposed, 30);
+            byte[] head = File.ReadAllBytes(png);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, new[] { head[0], head[1], head[2], head[3] });
         }
     }
 }
