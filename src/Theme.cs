@@ -312,8 +312,7 @@ class Thumb : Control
         SCROLLINFO i = new SCROLLINFO();
         i.cbSize = Marshal.SizeOf(typeof(SCROLLINFO));
         i.fMask = 0x17;
-        // When the scroll info cannot be read (or user32 is not there, as under Mono), len becomes 1,
-        // which hides the thumb.
+        // When the scroll info cannot be read, len becomes 1, which hides the thumb.
         bool read;
         try { read = GetScrollInfo(c.Handle, 1, ref i); } catch (Exception) { read = false; }
         if (!read) { len = 1f; Invalidate(); return; }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 public class PhoneTests
@@ -27,7 +28,7 @@ public class PhoneTests
         Phone.Connect("state=unauthorized", "sdk=33");
         using (MainForm f = Ui.Open("--auto-demo"))
         {
-            Ui.Until(() => Ui.Get<System.Windows.Forms.TextBox>(f, "log").Text.Contains("«Разрешить отладку по USB?»"), 30);
+            Ui.Until(() => Ui.Get<TextBox>(f, "log").Text.Contains("«Разрешить отладку по USB?»"), 30);
             File.WriteAllText(Path.Combine(Phone.Dir, "phone.txt"), "state=device\nsdk=33\n");
             Assert.StartsWith("✓  Готово! Демо установлено.", Ui.Finish(f));
         }
