@@ -12,17 +12,16 @@ using System.Windows.Forms;
 // Opens MainForm as Program does (new MainForm(args), shown) and pumps its messages on the test's thread.
 static class Ui
 {
-    // MainForm reads SETUP_API once: every test that opens a window comes here first.
-    public static readonly int ApiPort = FreePort();
+    public static readonly int ApiPort;
 
-    static int FreePort()
+    // MainForm reads SETUP_API once: every test that opens a window comes here first.
+    static Ui()
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        ApiPort = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        Environment.SetEnvironmentVariable("SETUP_API", "http://127.0.0.1:" + port + "/license-api/");
-        return port;
+        Environment.SetEnvironmentVariable("SETUP_API", "http://127.0.0.1:" + ApiPort + "/license-api/");
     }
 
     public static MainForm Open(params string[] args)
