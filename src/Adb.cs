@@ -65,7 +65,7 @@ class Adb
             if (!p.WaitForExit(timeoutMs))
             {
                 try { p.Kill(); } catch (Exception) { }
-                sb.AppendLine("(время ожидания вышло)");
+                lock (sb) sb.AppendLine("(время ожидания вышло)");
             }
             else p.WaitForExit();
         }

@@ -544,6 +544,7 @@ class MainForm : Form {
     }
 
     void StartInstall() {
+        if (busy) return;
         bool demo = tDemo.Selected;
         string device = tRoot.Selected ? "root" : tF25.Selected ? "f25" : tR77.Selected ? "r77" : "f22";
         string digits = Regex.Replace(code.Text, @"\D", "");
@@ -651,7 +652,7 @@ class MainForm : Form {
         }
 
         Say("[3/4] Выдаю права владельца и разрешения…");
-        SayOwner(TryOwner("com.kirpich.launcher.demo"));
+        SayOwner(AlreadyOwner("com.kirpich.launcher.demo") ? "ok" : TryOwner("com.kirpich.launcher.demo"));
         GrantDemo(f22);
 
         Say("[4/4] Назначаю лаунчер главным экраном, звонилкой и приложением SMS…");

@@ -29,7 +29,6 @@ internal static class Theme {
                 IntPtr mem = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(buf.Length);
                 System.Runtime.InteropServices.Marshal.Copy(buf, 0, mem, buf.Length);
                 pfc.AddMemoryFont(mem, buf.Length);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(mem);
             }
             _pixel = pfc.Families[0];
         } catch {

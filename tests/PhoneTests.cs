@@ -20,6 +20,11 @@ public class PhoneTests
             Assert.Contains("role.android.app.role.HOME=" + Demo, phone);
             Assert.Contains("Готово!", Phone.Log().Last());
         }
+        using (MainForm f = Ui.Open("--auto-demo"))
+        {
+            Assert.StartsWith("✓  Готово! Демо установлено.", Ui.Finish(f));
+            Assert.Contains("Права владельца устройства выданы", Ui.Get<TextBox>(f, "log").Text);
+        }
     }
 
     [Fact]
@@ -29,6 +34,8 @@ public class PhoneTests
         using (MainForm f = Ui.Open("--auto-demo"))
         {
             Ui.Until(() => Ui.Get<TextBox>(f, "log").Text.Contains("«Разрешить отладку по USB?»"), 30);
+            Ui.Key(Ui.Get<TextBox>(f, "code"), Keys.Return);
+            Assert.Contains("«Разрешить отладку по USB?»", Ui.Get<TextBox>(f, "log").Text);
             File.WriteAllText(Path.Combine(Phone.Dir, "phone.txt"), "state=device\nsdk=33\n");
             Assert.StartsWith("✓  Готово! Демо установлено.", Ui.Finish(f));
         }
