@@ -652,7 +652,7 @@ class MainForm : Form {
         }
 
         Say("[3/4] Выдаю права владельца и разрешения…");
-        SayOwner(AlreadyOwner("com.kirpich.launcher.demo") ? "ok" : TryOwner("com.kirpich.launcher.demo"));
+        SayOwner(AlreadyOwner(DemoPkg) ? "ok" : TryOwner(DemoPkg));
         GrantDemo(f22);
 
         Say("[4/4] Назначаю лаунчер главным экраном, звонилкой и приложением SMS…");
