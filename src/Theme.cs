@@ -318,8 +318,8 @@ class Thumb : Control
         if (!read) { len = 1f; Invalidate(); return; }
         float range = i.nMax - i.nMin + 1;
         // With nMin 0, nMax 99, nPage 25 and nPos 50: range is 100, len 0.25 and top 0.5.
-        len = (i.nPage <= 0 || range <= 0) ? 1f : Math.Min(1f, (float)i.nPage / range);
-        top = range <= 0 ? 0 : (float)(i.nPos - i.nMin) / range;
+        len = (i.nPage <= 0 || range <= 0) ? 1f : Math.Min(1f, i.nPage / range);
+        top = range <= 0 ? 0 : (i.nPos - i.nMin) / range;
         Invalidate();
     }
     protected override void OnPaint(PaintEventArgs e)
