@@ -165,7 +165,7 @@ class MainForm : Form {
         HandleCreated += (a, b) => DarkChrome();
         Resize += (a, b) => { DoLayout(); Invalidate(); };
         DoLayout();
-        Refresh2();
+        ApplyChoice();
         Status("Готово к установке. Подключите телефон кабелем.", Theme.Muted);
 
         Shown += (a, b) => {
@@ -361,10 +361,10 @@ class MainForm : Form {
         if (busy) return;
         on.Selected = true;
         foreach (Tile t in off) t.Selected = false;
-        Refresh2();
+        ApplyChoice();
     }
 
-    void Refresh2() {
+    void ApplyChoice() {
         bool f22 = tF22.Selected;
         bool root = tRoot.Selected;
         if (root && tDemo.Selected) {
@@ -467,14 +467,14 @@ class MainForm : Form {
         guide.SelectedText = text;
     }
 
-    void Say(string s) {
-        if (InvokeRequired) { BeginInvoke(new Action<string>(Say), s); return; }
-        log.AppendText(s + "\r\n");
-        Match m = Regex.Match(s, @"^\[(\d)/(\d)\]");
+    void Say(string text) {
+        if (InvokeRequired) { BeginInvoke(new Action<string>(Say), text); return; }
+        log.AppendText(text + "\r\n");
+        Match m = Regex.Match(text, @"^\[(\d)/(\d)\]");
         if (m.Success) { bar.Steps = int.Parse(m.Groups[2].Value) + 1; bar.Value = int.Parse(m.Groups[1].Value); }
         try {
             File.AppendAllText(Path.Combine(Path.GetTempPath(), "QinLauncherSetup", "setup.log"),
-                DateTime.Now.ToString("HH:mm:ss") + " " + s + "\r\n", Encoding.UTF8);
+                DateTime.Now.ToString("HH:mm:ss") + " " + text + "\r\n", Encoding.UTF8);
         } catch { }
     }
 
@@ -590,7 +590,7 @@ class MainForm : Form {
     }
 
     string TryOwner(string pkg) {
-        string result = adb.Shell("dpm set-device-owner " + pkg + "/com.kirpich.launcher.core.AdminReceiver");
+        string result = adb.Shell("dpm set-device-owner " + pkg + "/" + Admin);
         if (result.Contains("Success")) return "ok";
         if (result.IndexOf("accounts", StringComparison.OrdinalIgnoreCase) >= 0) return "accounts";
         if (result.IndexOf("already", StringComparison.OrdinalIgnoreCase) >= 0) return "other";
@@ -656,7 +656,7 @@ class MainForm : Form {
         GrantDemo(f22);
 
         Say("[4/4] Назначаю лаунчер главным экраном, звонилкой и приложением SMS…");
-        if (AssignRoles("com.kirpich.launcher.demo", f22)) {
+        if (AssignRoles(DemoPkg, f22)) {
             Say("Готово! Лаунчер установлен и назначен главным экраном. Демо работает 7 суток, регистрация прошла сама.");
             Info("Готово! Демо установлено. Можно отключить кабель.", false);
         } else {
